@@ -98,9 +98,12 @@ namespace AspStateHost {
 
             WaitForExit();
 
-            try {
-                File.Delete(pidFile);
-            } catch {}
+            // Only the pid file this instance wrote is removed; another instance's stays.
+            if(s != null) {
+                try {
+                    File.Delete(pidFile);
+                } catch {}
+            }
         }
 
         private static bool IsOwnPidFile(string path) {

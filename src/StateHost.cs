@@ -13,10 +13,10 @@ namespace AspStateHost {
     public class StateHost {
         static int parentPid = 0;
         /// <summary>
-        /// Thirty days in seconds: 60 * 60 * 24 * 30 = 2592000, added to A.i() at type
-        /// initialisation.
+        /// The Unix time thirty days after the host started; from then on it ends once the local hour
+        /// is 2 to 4.
         /// </summary>
-        static long restartAfter = A.i() + (60 * 60 * 24 * 30);
+        static long restartAfter = Clock.UnixSeconds() + (60 * 60 * 24 * 30);
         static bool crashing = false;
 
         [STAThread]
@@ -136,7 +136,7 @@ namespace AspStateHost {
                    || Syscall.getppid() != parentPid)
                     return;
 
-                if(A.i() > restartAfter) {
+                if(Clock.UnixSeconds() > restartAfter) {
                     int hour = DateTime.Now.Hour;
                     if(hour > 1 && hour < 5)
                         return;

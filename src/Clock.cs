@@ -3,11 +3,11 @@ namespace AspStateHost {
     /// <summary>
     /// The clock the state host measures its restart age with.
     /// </summary>
-    public class A {
+    public class Clock {
         /// <summary>
         /// The current time in whole seconds since the Unix epoch.
         /// </summary>
-        public static long i() {
+        public static long UnixSeconds() {
             return DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         }
     }

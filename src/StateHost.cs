@@ -85,8 +85,7 @@ namespace AspStateHost {
                 s = null;
             }
             if(s != null) {
-                int pid2 = Syscall.getpid();
-                byte[] pidData = Encoding.ASCII.GetBytes(pid2.ToString());
+                byte[] pidData = Encoding.ASCII.GetBytes(Syscall.getpid().ToString());
                 try {
                     s.Write(pidData, 0, pidData.Length);
                 } catch {
